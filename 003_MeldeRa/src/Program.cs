@@ -219,10 +219,6 @@ namespace MeldeRa
 				installUpdate = false;
 			}
 
-			//Ensure RFO directory Exists
-			if (!isRFO())
-				return;
-
 			logFile("****************STARTING*****************");
 			if (manualUpdate)
 			{
@@ -237,6 +233,10 @@ namespace MeldeRa
 				}
 				logFile("UI Started");
 			}
+
+			//Ensure RFO directory Exists
+			if (!isRFO())
+				return;
 
 			logFile("Getting Build Date");
 			_buildDate = BuildDate(args[0]);

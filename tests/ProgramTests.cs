@@ -24,8 +24,8 @@ namespace Tests
 				File.Copy(Path.Combine(ProgramTests.Root, "tests", "update.7z"), file);
 				File.WriteAllText(Path.Combine(Path.GetDirectoryName(file), "updates.ini"), "20261213\n");
 			}
-			server = Process.Start(new ProcessStartInfo("python3", "../stubs/update_server.py " + folder)
-				{ UseShellExecute = false, RedirectStandardOutput = true, WorkingDirectory = ProgramTests.Root + "/tests" });
+			server = Process.Start(new ProcessStartInfo("python3", ProgramTests.Root + "/stubs/update_server.py " + folder)
+				{ UseShellExecute = false, RedirectStandardOutput = true });
 			Url = "http://127.0.0.1:" + server.StandardOutput.ReadLine();
 		}
 

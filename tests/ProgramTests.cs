@@ -2,13 +2,12 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Threading;
 using Xunit;
 
 namespace Tests
 {
-	// Serves tests/update.7z (oa/exe/update.txt, of/exe/update.txt) as APS 1.0 and FDS 2.2.2, built 20261213,
-	// through stubs/update_server.py.
+	// Serves tests/update.7z (oa/exe/update.txt, of/exe/update.txt) as APS 1.0 and FDS 2.2.2, and a corrupt APS 0.0,
+	// each built 20261213, through stubs/update_server.py.
 	public class UpdateServer : IDisposable
 	{
 		public readonly string Url;
@@ -17,13 +16,14 @@ namespace Tests
 		public UpdateServer()
 		{
 			string folder = ProgramTests.NewFolder();
-			foreach (string package in new[] { "APS/1.0/APS10.7z", "FDS/2.2.2/FDS222.7z" })
+			foreach (string package in new[] { "APS/1.0/APS10.7z", "FDS/2.2.2/FDS222.7z", "APS/0.0/APS00.7z" })
 			{
 				string file = Path.Combine(folder, "updates", package);
 				Directory.CreateDirectory(Path.GetDirectoryName(file));
 				File.Copy(Path.Combine(ProgramTests.Root, "tests", "update.7z"), file);
 				File.WriteAllText(Path.Combine(Path.GetDirectoryName(file), "updates.ini"), "20261213\n");
 			}
+			File.WriteAllText(Path.Combine(folder, "updates/APS/0.0/APS00.7z"), "corrupt");
 			server = Process.Start(new ProcessStartInfo("python3", ProgramTests.Root + "/stubs/update_server.py " + folder)
 				{ UseShellExecute = false, RedirectStandardOutput = true });
 			Url = "http://127.0.0.1:" + server.StandardOutput.ReadLine();
@@ -68,7 +68,7 @@ namespace Tests
 		{
 			var start = new ProcessStartInfo("mono", "MeldeRa.exe " + string.Join(" ", args.Select(arg => "\"" + arg + "\"")))
 				{ UseShellExecute = false, RedirectStandardOutput = true, WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory };
-			start.EnvironmentVariables["tmp"] = tmp + "/";
+			start.EnvironmentVariables["tmp"] = tmp;
 			start.EnvironmentVariables["rfo"] = rfo;
 			if (proxy != null)
 				start.EnvironmentVariables["http_proxy"] = proxy;
@@ -89,12 +89,13 @@ namespace Tests
 				File.WriteAllText(Path.Combine(tmp, task), "");
 			Environment.SetEnvironmentVariable("SCHTASKS_DIR", tmp);
 			Environment.SetEnvironmentVariable("PATH", Root + "/stubs:" + Environment.GetEnvironmentVariable("PATH"));
+			var output = new StringWriter();
+			Console.SetOut(output);
 
-			RemoveScheduledTasks.Program.Main(new[] { "Task A", "Nightly \"B\"\\" });
+			RemoveScheduledTasks.Program.Main(new[] { "Task A", "Nightly \"B\"\\", "Missing" });
 
-			for (int i = 0; i < 100 && Directory.GetFiles(tmp).Length > 1; i++)
-				Thread.Sleep(100);
 			Assert.Equal(new[] { Path.Combine(tmp, "Other") }, Directory.GetFiles(tmp));
+			Assert.EndsWith("Success!\nAttempting to remove task Missing.\nFailed!\n", output.ToString());
 		}
 
 		[Fact]
@@ -120,7 +121,10 @@ namespace Tests
 		public void MeldeRaUpdatesApsFromUrl()
 		{
 			string oa = UpdateFolder("oa", "20200101", "exe/aps.elb", "exe/update.txt");
-			RunMeldeRa(UpdateFolder("rfo", "0"), null, server.Url + "/updates/APS/1.0/APS10.7z", tmp + "/APS10.7z", "APS");
+			RunMeldeRa(UpdateFolder("rfo", "0"), null, server.Url + "/updates/APS/0.0/APS00.7z", tmp + "/APS00.7z", "APS");
+			Assert.EndsWith("An error has occured.  Shutting Down.\n", File.ReadAllText(Path.Combine(oa, "meldera.log")));
+
+			RunMeldeRa(Path.Combine(product, "rfo"), null, server.Url + "/updates/APS/1.0/APS10.7z", tmp + "/APS10.7z", "APS");
 
 			Assert.Equal("updated\n", File.ReadAllText(Path.Combine(oa, "exe/update.txt")));
 			Assert.False(File.Exists(Path.Combine(oa, "exe/aps.elb")));

@@ -21,8 +21,11 @@ namespace RemoveScheduledTasks
             // backslash would escape the closing quote.
             string safeTaskName = (taskName ?? string.Empty).Replace("\"", string.Empty).TrimEnd('\\');
             string processArg = string.Format("/delete /TN:\"{0}\" /F", safeTaskName);
-            Process.Start("schtasks.exe", processArg);
-            Console.WriteLine("Success!");
+            using (Process process = Process.Start("schtasks.exe", processArg))
+            {
+                process.WaitForExit();
+                Console.WriteLine(process.ExitCode == 0 ? "Success!" : "Failed!");
+            }
         }
     }
 }

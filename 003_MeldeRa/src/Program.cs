@@ -456,6 +456,10 @@ namespace MeldeRa
 
             //if no error then kick off decompression
             extractFiles();
+            if (error)
+            {
+                return;
+            }
 
             Console.WriteLine("completed");
             downloadCompleted = true;
@@ -506,27 +510,29 @@ namespace MeldeRa
 				SevenZipExtractor.SetLibraryPath(Program.tempDir + "\\7z.dll");
 
 				//setup extractor
-				SevenZipExtractor sze = new SevenZipExtractor(localFile);
-				sze.FileExtractionStarted += sze_FileExtractionStarted;
-				sze.ExtractionFinished += sze_ExtractionFinished;
+				using (SevenZipExtractor sze = new SevenZipExtractor(localFile))
+				{
+					sze.FileExtractionStarted += sze_FileExtractionStarted;
+					sze.ExtractionFinished += sze_ExtractionFinished;
 
-				//extract files
-				sze.ExtractArchive(extractDir);
+					//extract files
+					sze.ExtractArchive(extractDir);
 
-				logFile("Extract Directory: " + extractDir);
-				sze.Dispose();
+					logFile("Extract Directory: " + extractDir);
+				}
 			}
 			catch (Exception ex)
 			{
 				logFile(ex.Message);
+				error = true;
 			}
 		}
 
 		// Event handler when the archive extraction finishes.
 		static void sze_ExtractionFinished(object sender, EventArgs e)
 		{
-			extractionCompleted = true;
 			updateINI();
+			extractionCompleted = true;
 			Console.WriteLine("Finished");
 		}
 
@@ -627,17 +633,18 @@ namespace MeldeRa
 				Uri str = new Uri(path.Substring(0, path.LastIndexOf('/') + 1) + "updates.ini");
 				logFile("Downloading updates.ini");
 				logFile(str.AbsoluteUri);
-				logFile("Temp directory: " + tempDir + "updates.ini");
-				client.DownloadFile(str, tempDir + "updates.ini");
+				logFile("Temp directory: " + tempDir + "\\updates.ini");
+				client.DownloadFile(str, tempDir + "\\updates.ini");
 				logFile("After Download");
 				//check if the downloaded updates.ini exists
-				if (File.Exists(tempDir + "updates.ini"))
+				if (File.Exists(tempDir + "\\updates.ini"))
 				{
 					logFile("After Check");
 					// open and read updates .ini file
-					StreamReader sr = new StreamReader(tempDir + "updates.ini");
+					StreamReader sr = new StreamReader(tempDir + "\\updates.ini");
 					logFile("After Initializing StreamReader");
 					buildDate = sr.ReadLine();
+					sr.Close();
 
 					logFile("After Reading Line");
 					long.TryParse(buildDate, out date);
@@ -681,7 +688,7 @@ namespace MeldeRa
 
 				foreach (FileInfo f in BrilalinFolder)
 				{
-					_FileStream = new FileStream(f.FullName, System.IO.FileMode.Open, System.IO.FileAccess.Write);
+					_FileStream = new FileStream(f.FullName, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.None);
 					_FileStream.Close();
 				}
 			}

@@ -13,7 +13,7 @@ namespace MeldeRa
 {
 	class Program
 	{
-		private static string computerName;
+		private static string userName;
 		private static string localFile;
 		private static string tempDir;
 		private static string updateDir;
@@ -43,16 +43,16 @@ namespace MeldeRa
 				Alert("Could not pull environment vars. Error: " + ex.Message);
 			}
 
-			// Try to get computer's name for appropriate auditing.
+			// Try to get the user's domain and name for appropriate auditing.
 			try
 			{
-				computerName = System.Security.Principal.WindowsIdentity.GetCurrent().Name.ToString();
+				userName = System.Security.Principal.WindowsIdentity.GetCurrent().Name.ToString();
 			}
 			catch (Exception ex)
 			{
 				// Used N/A since, if get this far, most likely have user's domain
 				// and name.
-				computerName = "N/A";
+				userName = "N/A";
 
 				logFile("Unable to grab computer name. Error: " + ex.Message);
 			}
@@ -252,7 +252,7 @@ namespace MeldeRa
 				return;
 			}
 			logFile("Getting Last Update");
-			long interimBuildDate = LastUpdate();
+			long lastUpdateDate = LastUpdate();
 
 			logFile("Checking if user in BRILALIN");
 			//ensure BRILALIN is not in use.
@@ -268,7 +268,7 @@ namespace MeldeRa
 				return;
 			}
 
-			if (_buildDate <= interimBuildDate)
+			if (_buildDate <= lastUpdateDate)
 			{
 				DialogResult result = DialogResult.No;
 
@@ -630,11 +630,11 @@ namespace MeldeRa
 			try
 			{
 				WebClient client = new WebClient();
-				Uri str = new Uri(path.Substring(0, path.LastIndexOf('/') + 1) + "updates.ini");
+				Uri updatesIniUrl = new Uri(path.Substring(0, path.LastIndexOf('/') + 1) + "updates.ini");
 				logFile("Downloading updates.ini");
-				logFile(str.AbsoluteUri);
+				logFile(updatesIniUrl.AbsoluteUri);
 				logFile("Temp directory: " + tempDir + "\\updates.ini");
-				client.DownloadFile(str, tempDir + "\\updates.ini");
+				client.DownloadFile(updatesIniUrl, tempDir + "\\updates.ini");
 				logFile("After Download");
 				//check if the downloaded updates.ini exists
 				if (File.Exists(tempDir + "\\updates.ini"))
@@ -679,17 +679,17 @@ namespace MeldeRa
 
 		static bool isBRILALINLocked()
 		{
-			FileStream _FileStream = null;
+			FileStream fileStream = null;
 			try
 			{
 				//deals with the scenarios when RFO directory does not exist & user using flat drive
 				DirectoryInfo di = new DirectoryInfo(updateDir);
-				FileInfo[] BrilalinFolder = di.GetFiles("*", SearchOption.AllDirectories);
+				FileInfo[] brilalinFiles = di.GetFiles("*", SearchOption.AllDirectories);
 
-				foreach (FileInfo f in BrilalinFolder)
+				foreach (FileInfo f in brilalinFiles)
 				{
-					_FileStream = new FileStream(f.FullName, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.None);
-					_FileStream.Close();
+					fileStream = new FileStream(f.FullName, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.None);
+					fileStream.Close();
 				}
 			}
 			catch (IOException ex)
@@ -727,7 +727,7 @@ namespace MeldeRa
 			try
 			{
 				StreamWriter sw = new StreamWriter(updateDir + "\\meldera.log", true);
-				sw.WriteLine(string.Format(" {0} : " + computerName + " : {1}", DateTime.Now, text));
+				sw.WriteLine(string.Format(" {0} : " + userName + " : {1}", DateTime.Now, text));
 				sw.Flush();
 				sw.Close();
 			}

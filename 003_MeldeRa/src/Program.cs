@@ -46,7 +46,7 @@ namespace MeldeRa
 			// Try to get the user's domain and name for appropriate auditing.
 			try
 			{
-				userName = System.Security.Principal.WindowsIdentity.GetCurrent().Name.ToString();
+				userName = System.Security.Principal.WindowsIdentity.GetCurrent().Name;
 			}
 			catch (Exception ex)
 			{
@@ -494,7 +494,7 @@ namespace MeldeRa
 				// Writes the bundled 7-zip library that matches the process bitness
 				// into the temp directory. After that is done, the files are
 				// extracted where they need to be.
-				FileStream s = new FileStream(Program.tempDir + "\\7z.dll", System.IO.FileMode.Create);
+				FileStream s = new FileStream(tempDir + "\\7z.dll", FileMode.Create);
 				if (IntPtr.Size == 8)
 				{
 					s.Write(MeldeRa.Properties.Resources._7z64, 0, MeldeRa.Properties.Resources._7z64.Length);
@@ -507,7 +507,7 @@ namespace MeldeRa
 				s.Close();
 
 				//set library PATH
-				SevenZipExtractor.SetLibraryPath(Program.tempDir + "\\7z.dll");
+				SevenZipExtractor.SetLibraryPath(tempDir + "\\7z.dll");
 
 				//setup extractor
 				using (SevenZipExtractor sze = new SevenZipExtractor(localFile))
@@ -579,7 +579,7 @@ namespace MeldeRa
 					sr.Close();
 				}
 				StreamWriter sw = new StreamWriter(updateDir + "\\updates.ini");
-				sw.WriteLine(string.Format("{0}", _buildDate));
+				sw.WriteLine(_buildDate);
 				if (updates.Length > 0)
 				{
 					sw.Write(updates);
@@ -688,7 +688,7 @@ namespace MeldeRa
 
 				foreach (FileInfo f in brilalinFiles)
 				{
-					fileStream = new FileStream(f.FullName, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.None);
+					fileStream = new FileStream(f.FullName, FileMode.Open, FileAccess.Read, FileShare.None);
 					fileStream.Close();
 				}
 			}
